@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using System.Diagnostics.Eventing.Reader;
+using System.Management;
+
+namespace MELDEVIK.TorreTo.Models
+{
+	using System;
+	public class ClientConfigModel
+	{
+		public string ClientVersion { get; set; }
+		public bool ClearRegistrationOnNameChange { get; set; }
+		/// <summary>
+		/// Each entry becomes one watcher, keyed by event log and query.
+		/// </summary>
+		public System.Collections.Generic.List<MELDEVIK.TorreTo.Models.EventLogQueryModel> EventQueries { get; set; }
+		public int MinutesBetweenConfigChecks { get; set; }
+		/// <summary>
+		/// Used only if greater than the regular interval and at most 86400; otherwise 180.
+		/// </summary>
+		public int SecondsBetweenEventBacklogUploads { get; set; }
+		/// <summary>
+		/// Accepted from 1 to 43200; otherwise 5.
+		/// </summary>
+		public int SecondsBetweenEventUploads { get; set; }
+		/// <summary>
+		/// Any change from the applied version triggers reconfiguration of watchers.
+		/// </summary>
+		public long Version { get; set; }
+	}
+}

@@ -21,7 +21,7 @@ namespace MELDEVIK.TorreTo
 	{
 		#region Private Fields
 
-		private const string ApiConfigUrl = @"https://agent-api.example/v1/Agent/Config";
+		private static readonly string ApiConfigUrl = Program.ApiBaseUrl + @"/v1/Agent/Config";
 		private const string ConfigFile = @"config.json";
 		private const int MaxAttemptsBeforeLoggingFailure = 5;
 		private const int SecondsBetweenAttempts = 30;

@@ -24,7 +24,7 @@ namespace MELDEVIK.TorreTo
 	{
 		#region Private Fields
 
-		private const string ApiRegistrationUrl = @"https://agent-api.example/v1/Agent/Register";
+		private static readonly string ApiRegistrationUrl = Program.ApiBaseUrl + @"/v1/Agent/Register";
 		private const string ClearRegistrationOnNameChangeKey = @"ClearRegistrationOnNameChange";
 		private const string ClientIdKey = @"ClientID";
 		private const string ClientNameKey = @"ClientName";

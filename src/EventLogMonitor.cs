@@ -14,7 +14,7 @@ namespace MELDEVIK.TorreTo
 {
 	internal static class EventLogMonitor
 	{
-		private const string ApiLogUrl = "https://reportingagent.example/v1/Agent/Log";
+		private static readonly string ApiLogUrl = Program.ApiBaseUrl + "/v1/Agent/Log";
 		private const string BookmarkFile = "bookmarks.json";
 		private static int SecondsBetweenBacklogUploads = 180;
 		private static int SecondsBetweenRegularUploads = 5;

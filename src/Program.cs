@@ -2,7 +2,7 @@ namespace MELDEVIK.TorreTo
 {
 	static class Program
 	{
-		internal const string ApiBaseUrl = "https://reportingagent.example";
+		internal static readonly string ApiBaseUrl = Properties.Settings.Default.ApiBaseUrl;
 		internal const string JsonMediaType = "application/json";
 
 		static void Main(string[] args)

@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MELDEVIK.TorreTo.Tests
+{
+	/// <summary>
+	/// One machine for the agent: its own HOME, TMPDIR and Windows host folder, the stand-in API server
+	/// on a free localhost port serving the given config, and a copy of the agent pointed at it.
+	/// </summary>
+	public sealed class Sandbox : IDisposable
+	{
+		private static readonly string BuildDir = Path.GetDirectoryName(new Uri(typeof(Sandbox).Assembly.CodeBase).LocalPath);
+		private static readonly string HostScript = FindHostScript();
+		private readonly string root = Path.Combine(Path.GetTempPath(), "torreto-" + Guid.NewGuid().ToString("N"));
+		private readonly string agentDir;
+		private readonly List<string> requests = new List<string>();
+		private readonly Process api;
+
+		public Sandbox(string config)
+		{
+			agentDir = Path.Combine(root, "agent");
+			foreach (var dir in new[] { Home, TempDir, HostDir, agentDir })
+			{
+				Directory.CreateDirectory(dir);
+			}
+			var configFile = Path.Combine(root, "served.json");
+			File.WriteAllText(configFile, config);
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			api = Start("mono", Path.Combine(BuildDir, "AgentApi.exe"), port.ToString(), configFile);
+			api.OutputDataReceived += (sender, e) => { lock (requests) if (e.Data != null) requests.Add(e.Data); };
+			api.BeginOutputReadLine();
+			WaitFor(() => Requests("Listening").Any());
+			foreach (var file in new[] { "TorreTo.exe", "Newtonsoft.Json.dll", "WindowsHost.dll" })
+			{
+				File.Copy(Path.Combine(BuildDir, file), Path.Combine(agentDir, file));
+			}
+			var settings = XDocument.Load(Path.Combine(BuildDir, "TorreTo.exe.config"));
+			settings.Descendants("setting").Single(s => (string)s.Attribute("name") == "ApiBaseUrl").Element("value").Value = "http://localhost:" + port;
+			settings.Save(Path.Combine(agentDir, "TorreTo.exe.config"));
+		}
+
+		public string Home => Path.Combine(root, "home");
+		public string TempDir => Path.Combine(root, "tmp");
+		public string HostDir => Path.Combine(root, "host");
+		public string DataFile(string name) => Path.Combine(Home, ".local", "share", "Example Agency", "Reporting Agent", name);
+		private string RegistryFile => Path.Combine(Home, ".mono", "registry", "CurrentUser", "software", "state of south dakota", "reporting agent", "values.xml");
+
+		/// <summary>The lines that the API server printed which contain the text, in order.</summary>
+		public string[] Requests(string text)
+		{
+			lock (requests)
+			{
+				return requests.Where(r => r.Contains(text)).ToArray();
+			}
+		}
+
+		/// <summary>Runs the agent as its users do, through the Windows host stand-in, in console mode or as a service.</summary>
+		public Process StartAgent(bool asService)
+		{
+			var exe = Path.Combine(agentDir, "TorreTo.exe");
+			return asService ? Start(HostScript, "mono-service", "-l:" + Path.Combine(root, "service.lock"), exe) : Start(HostScript, "mono", exe, "-runasapp");
+		}
+
+		/// <summary>Sends TERM to the service and waits until it has exited.</summary>
+		public void StopService()
+		{
+			var pid = File.ReadAllText(Path.Combine(root, "service.lock")).Trim();
+			Start("kill", "-TERM", pid).WaitForExit();
+			WaitFor(() => !Directory.Exists("/proc/" + pid));
+		}
+
+		public string GetRegistryValue(string name)
+		{
+			return (string)XDocument.Load(RegistryFile).Root.Elements("value").SingleOrDefault(v => (string)v.Attribute("name") == name);
+		}
+
+		public void SetRegistryValue(string name, string type, string value)
+		{
+			var values = XDocument.Load(RegistryFile);
+			values.Root.Elements("value").SingleOrDefault(v => (string)v.Attribute("name") == name)?.Remove();
+			values.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", type), value));
+			values.Save(RegistryFile);
+		}
+
+		/// <summary>Points this process's System.Diagnostics.EventLog at the sandbox's local event log.</summary>
+		public void UseEventLog()
+		{
+			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(HostDir, "eventlog"));
+		}
+
+		public EventLogEntry[] ApplicationLog()
+		{
+			UseEventLog();
+			using (var log = new EventLog("Application"))
+			{
+				return log.Entries.Cast<EventLogEntry>().ToArray();
+			}
+		}
+
+		public static void WaitFor(Func<bool> condition, int seconds = 30)
+		{
+			var deadline = DateTime.Now.AddSeconds(seconds);
+			while (!condition())
+			{
+				Assert.True(DateTime.Now < deadline, "Timed out waiting.");
+				Thread.Sleep(200);
+			}
+		}
+
+		public void Dispose()
+		{
+			api.Kill();
+			Directory.Delete(root, true);
+		}
+
+		private Process Start(string file, params string[] args)
+		{
+			var info = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true };
+			info.EnvironmentVariables["HOME"] = Home;
+			info.EnvironmentVariables["TMPDIR"] = TempDir;
+			info.EnvironmentVariables["WINDOWS_HOST_DIR"] = HostDir;
+			info.EnvironmentVariables.Remove("XDG_DATA_HOME");
+			return Process.Start(info);
+		}
+
+		private static string FindHostScript()
+		{
+			var dir = BuildDir;
+			while (!File.Exists(Path.Combine(dir, "stubs", "windows-host.sh")))
+			{
+				dir = Path.GetDirectoryName(dir);
+			}
+			return Path.Combine(dir, "stubs", "windows-host.sh");
+		}
+	}
+}

@@ -25,7 +25,7 @@ namespace MELDEVIK.TorreTo.Tests
 				using (var entry = new ActiveConfigEntry("Application", "*[System[Provider[@Name='TorreTo.Tests']]]", null, 10))
 				{
 					entry.Watcher.Enabled = true;
-					Sandbox.WaitFor(() => entry.ExceededQueueLength);
+					Assert.True(Sandbox.WaitFor(() => entry.ExceededQueueLength));
 					Assert.Equal(10, entry.Queue.Count);
 					// Drained as the upload loop does: each accepted entry advances the bookmark.
 					while (entry.Queue.TryDequeue(out EventRecordQueueEntry sent))
@@ -38,7 +38,7 @@ namespace MELDEVIK.TorreTo.Tests
 					Assert.True(entry.Queue.IsEmpty);
 
 					entry.ResetExceededQueueLengthState();
-					Sandbox.WaitFor(() => entry.Queue.Count == 3);
+					Assert.True(Sandbox.WaitFor(() => entry.Queue.Count == 3));
 					Assert.Equal(new[] { "record 11", "record 12", "record 13" }, entry.Queue.Select(q => q.Entry.Description.Trim()));
 				}
 			}

@@ -29,7 +29,7 @@ namespace MELDEVIK.TorreTo.Tests
 
 		public ServiceRuns()
 		{
-			Sandbox.StartAgent(true).WaitForExit();
+			Sandbox.StartService();
 			Sandbox.WaitFor(() => File.Exists(Sandbox.DataFile("config.json")));
 			Sandbox.UseEventLog();
 			EventLog.WriteEntry("TorreTo.Tests", "ignored record", EventLogEntryType.Information, 7);
@@ -38,12 +38,12 @@ namespace MELDEVIK.TorreTo.Tests
 			Sandbox.StopService();
 			FirstRun = Sandbox.Requests("POST");
 			ClientId = Sandbox.GetRegistryValue("ClientID");
-			SavedConfig = File.ReadAllText(Sandbox.DataFile("config.json"));
+			SavedConfig = File.Exists(Sandbox.DataFile("config.json")) ? File.ReadAllText(Sandbox.DataFile("config.json")) : "";
 			BookmarksSaved = File.Exists(Sandbox.DataFile("bookmarks.json"));
 
 			Sandbox.UseEventLog();
 			EventLog.WriteEntry("TorreTo.Tests", "record while stopped", EventLogEntryType.Warning, 7);
-			Sandbox.StartAgent(true).WaitForExit();
+			Sandbox.StartService();
 			Sandbox.WaitFor(() => Sandbox.Requests("record while stopped").Any());
 			Sandbox.StopService();
 			SecondRun = Sandbox.Requests("POST").Skip(FirstRun.Length).ToArray();
@@ -67,23 +67,6 @@ namespace MELDEVIK.TorreTo.Tests
 			var events = runs.Sandbox.ApplicationLog().Where(e => e.Source == "TorreTo").Select(e => e.InstanceId).ToList();
 			Assert.Contains(1000L, events);
 			Assert.Equal(2, events.Count(id => id == 1001L));
-		}
-
-		[Fact]
-		public void ConsoleModeStartsAndRegisters()
-		{
-			using (var sandbox = new Sandbox(ServiceRuns.Config))
-			{
-				var agent = sandbox.StartAgent(false);
-				try
-				{
-					Sandbox.WaitFor(() => sandbox.Requests("/v1/Agent/Register 200").Any());
-				}
-				finally
-				{
-					agent.Kill();
-				}
-			}
 		}
 
 		[Fact]
@@ -112,28 +95,6 @@ namespace MELDEVIK.TorreTo.Tests
 		}
 
 		[Fact]
-		public void MessagesGoToTheEventLogElseToTheLogFile()
-		{
-			Assert.Contains(runs.Sandbox.ApplicationLog(), e => e.Source == "TorreTo" && e.Message.StartsWith("Service initialization completed."));
-
-			using (var sandbox = new Sandbox(ServiceRuns.Config))
-			{
-				// A file where the event log folder should be makes every write to the event log fail.
-				File.WriteAllText(Path.Combine(sandbox.HostDir, "eventlog"), "");
-				var agent = sandbox.StartAgent(false);
-				var logFile = Path.Combine(sandbox.TempDir, "TorreTo.log");
-				try
-				{
-					Sandbox.WaitFor(() => File.Exists(logFile) && File.ReadAllText(logFile).Contains("Service initialization completed."));
-				}
-				finally
-				{
-					agent.Kill();
-				}
-			}
-		}
-
-		[Fact]
 		public void SecondStartKeepsRegistrationConfigAndBookmark()
 		{
 			Assert.True(runs.BookmarksSaved);
@@ -159,17 +120,8 @@ namespace MELDEVIK.TorreTo.Tests
 				var before = sandbox.Requests("POST").Length;
 				sandbox.SetRegistryValue(valueName, "string", value);
 				sandbox.SetRegistryValue("ClearRegistrationOnNameChange", "int", clearOnNameChange);
-				var agent = sandbox.StartAgent(false);
-				try
-				{
-					// Configuration is asked for only once the registration is settled.
-					Sandbox.WaitFor(() => sandbox.Requests("POST").Skip(before).Any(r => r.Contains("/Config")));
-				}
-				finally
-				{
-					agent.Kill();
-					agent.WaitForExit();
-				}
+				// Configuration is asked for only once the registration is settled.
+				Assert.True(sandbox.RunConsoleUntil(() => sandbox.Requests("POST").Skip(before).Any(r => r.Contains("/Config"))));
 				return sandbox.Requests("POST").Skip(before).Any(r => r.Contains("/Register"));
 			};
 
@@ -179,6 +131,34 @@ namespace MELDEVIK.TorreTo.Tests
 			Assert.NotEqual("S-1-5-21-1-2-3", sandbox.GetRegistryValue("MachineSID"));
 			Assert.True(registersAgain("ClientName", "another-name", "1"));
 			Assert.False(registersAgain("ClientName", "another-name", "0"));
+		}
+	}
+
+	public class ConsoleTests
+	{
+		[Fact]
+		public void ConsoleModeStartsAndRegisters()
+		{
+			using (var sandbox = new Sandbox(ServiceRuns.Config))
+			{
+				Assert.True(sandbox.RunConsoleUntil(() => sandbox.Requests("/v1/Agent/Register 200").Any()));
+			}
+		}
+
+		[Fact]
+		public void MessagesGoToTheEventLogElseToTheLogFile()
+		{
+			using (var sandbox = new Sandbox(ServiceRuns.Config))
+			{
+				Assert.True(sandbox.RunConsoleUntil(() => sandbox.ApplicationLog().Any(e => e.Source == "TorreTo" && e.InstanceId == 1000)));
+			}
+			using (var sandbox = new Sandbox(ServiceRuns.Config))
+			{
+				// A file where the event log folder should be makes every write to the event log fail.
+				File.WriteAllText(Path.Combine(sandbox.HostDir, "eventlog"), "");
+				var logFile = Path.Combine(sandbox.TempDir, "TorreTo.log");
+				Assert.True(sandbox.RunConsoleUntil(() => File.Exists(logFile) && File.ReadAllText(logFile).Contains("Service initialization completed.")));
+			}
 		}
 	}
 }

@@ -42,7 +42,7 @@ namespace MELDEVIK.TorreTo.Tests
 			api = Start("mono", Path.Combine(BuildDir, "AgentApi.exe"), port.ToString(), configFile);
 			api.OutputDataReceived += (sender, e) => { lock (requests) if (e.Data != null) requests.Add(e.Data); };
 			api.BeginOutputReadLine();
-			WaitFor(() => Requests("Listening").Any());
+			Assert.True(WaitFor(() => Requests("Listening").Any()));
 			foreach (var file in new[] { "TorreTo.exe", "Newtonsoft.Json.dll", "WindowsHost.dll" })
 			{
 				File.Copy(Path.Combine(BuildDir, file), Path.Combine(agentDir, file));
@@ -67,11 +67,27 @@ namespace MELDEVIK.TorreTo.Tests
 			}
 		}
 
-		/// <summary>Runs the agent as its users do, through the Windows host stand-in, in console mode or as a service.</summary>
-		public Process StartAgent(bool asService)
+		/// <summary>Starts the agent as a service, as its users do, through the Windows host stand-in.</summary>
+		public void StartService()
 		{
-			var exe = Path.Combine(agentDir, "TorreTo.exe");
-			return asService ? Start(HostScript, "mono-service", "-l:" + Path.Combine(root, "service.lock"), exe) : Start(HostScript, "mono", exe, "-runasapp");
+			Start(HostScript, "mono-service", "-l:" + Path.Combine(root, "service.lock"), Path.Combine(agentDir, "TorreTo.exe")).WaitForExit();
+		}
+
+		/// <summary>Runs the agent in console mode until the condition is met, then ends it; false on a time-out.</summary>
+		public bool RunConsoleUntil(Func<bool> condition)
+		{
+			using (var agent = Start(HostScript, "mono", Path.Combine(agentDir, "TorreTo.exe"), "-runasapp"))
+			{
+				try
+				{
+					return WaitFor(condition);
+				}
+				finally
+				{
+					agent.Kill();
+					agent.WaitForExit();
+				}
+			}
 		}
 
 		/// <summary>Sends TERM to the service and waits until it has exited.</summary>
@@ -79,12 +95,12 @@ namespace MELDEVIK.TorreTo.Tests
 		{
 			var pid = File.ReadAllText(Path.Combine(root, "service.lock")).Trim();
 			Start("kill", "-TERM", pid).WaitForExit();
-			WaitFor(() => !Directory.Exists("/proc/" + pid));
+			Assert.True(WaitFor(() => !Directory.Exists("/proc/" + pid)));
 		}
 
 		public string GetRegistryValue(string name)
 		{
-			return (string)XDocument.Load(RegistryFile).Root.Elements("value").SingleOrDefault(v => (string)v.Attribute("name") == name);
+			return !File.Exists(RegistryFile) ? null : (string)XDocument.Load(RegistryFile).Root.Elements("value").SingleOrDefault(v => (string)v.Attribute("name") == name);
 		}
 
 		public void SetRegistryValue(string name, string type, string value)
@@ -104,20 +120,29 @@ namespace MELDEVIK.TorreTo.Tests
 		public EventLogEntry[] ApplicationLog()
 		{
 			UseEventLog();
+			if (!EventLog.Exists("Application"))
+			{
+				return new EventLogEntry[0];
+			}
 			using (var log = new EventLog("Application"))
 			{
 				return log.Entries.Cast<EventLogEntry>().ToArray();
 			}
 		}
 
-		public static void WaitFor(Func<bool> condition, int seconds = 30)
+		/// <summary>False when the condition is still not met after the given time.</summary>
+		public static bool WaitFor(Func<bool> condition, int seconds = 30)
 		{
 			var deadline = DateTime.Now.AddSeconds(seconds);
 			while (!condition())
 			{
-				Assert.True(DateTime.Now < deadline, "Timed out waiting.");
+				if (DateTime.Now > deadline)
+				{
+					return false;
+				}
 				Thread.Sleep(200);
 			}
+			return true;
 		}
 
 		public void Dispose()

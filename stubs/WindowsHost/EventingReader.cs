@@ -13,8 +13,7 @@ namespace System.Diagnostics.Eventing.Reader
 {
 	public enum PathType
 	{
-		LogName = 1,
-		FilePath = 2
+		LogName = 1
 	}
 
 	public class EventLogException : Exception

@@ -130,10 +130,10 @@ namespace MELDEVIK.TorreTo.Tests
 			}
 		}
 
-		/// <summary>False when the condition is still not met after the given time.</summary>
-		public static bool WaitFor(Func<bool> condition, int seconds = 30)
+		/// <summary>False when the condition is still not met after 30 seconds.</summary>
+		public static bool WaitFor(Func<bool> condition)
 		{
-			var deadline = DateTime.Now.AddSeconds(seconds);
+			var deadline = DateTime.Now.AddSeconds(30);
 			while (!condition())
 			{
 				if (DateTime.Now > deadline)

@@ -121,12 +121,19 @@ namespace MELDEVIK.TorreTo
 			{
 				// Cleanup and reinitialize the watcher 
 				if (Watcher != null) Watcher.Dispose();
-				// The flag is cleared before the rebuild, so if the log is still missing, the new
-				// watcher's handler schedules another five-minute retry.
 				ReinitializeWatcher = false;
 				Watcher = new EventLogWatcher(new EventLogQuery(EventLog, PathType.LogName, Query), CurrentBookmark, true);
 				Watcher.EventRecordWritten += HandleEventRecordWritten;
-				Watcher.Enabled = true;
+				try
+				{
+					Watcher.Enabled = true;
+				}
+				catch (EventLogNotFoundException)
+				{
+					// The log is still missing, so another five-minute retry is scheduled.
+					ReinitializeWatcher = true;
+					ReinitializeWatcherAfter = DateTimeOffset.Now.AddMinutes(5);
+				}
 			}
 		}
 

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -40,6 +41,32 @@ namespace MELDEVIK.TorreTo.Tests
 					entry.ResetExceededQueueLengthState();
 					Assert.True(Sandbox.WaitFor(() => entry.Queue.Count == 3));
 					Assert.Equal(new[] { "record 11", "record 12", "record 13" }, entry.Queue.Select(q => q.Entry.Description.Trim()));
+				}
+			}
+		}
+
+		[Fact]
+		public void VanishedLogIsRetriedUntilItIsBack()
+		{
+			using (var sandbox = new Sandbox(ServiceRuns.Config))
+			{
+				sandbox.UseEventLog();
+				EventLog.CreateEventSource("TorreTo.Vanishing", "Vanishing");
+				using (var entry = new ActiveConfigEntry("Vanishing", "*", null, 10))
+				{
+					entry.Watcher.Enabled = true;
+					EventLog.Delete("Vanishing");
+					Assert.True(Sandbox.WaitFor(() => entry.ReinitializeWatcher));
+					// The five minutes are up while the log is still missing: another retry is set.
+					entry.ReinitializeWatcherAfter = DateTimeOffset.MinValue;
+					entry.ReinitializeWatcherIfNeeded();
+					Assert.True(entry.ReinitializeWatcher && entry.ReinitializeWatcherAfter > DateTimeOffset.Now);
+
+					EventLog.CreateEventSource("TorreTo.Vanishing", "Vanishing");
+					EventLog.WriteEntry("TorreTo.Vanishing", "back again");
+					entry.ReinitializeWatcherAfter = DateTimeOffset.MinValue;
+					entry.ReinitializeWatcherIfNeeded();
+					Assert.True(Sandbox.WaitFor(() => entry.Queue.Any(q => q.Entry.Description.Trim() == "back again")));
 				}
 			}
 		}

@@ -80,19 +80,18 @@ namespace MELDEVIK.TorreTo
 
 		/// <summary>
 		/// The killSwitch is polled about once a second, so a wait can last up to a second plus any
-		/// HTTP call in progress. Joins happen only for threads seen as Running; a thread sleeping
-		/// at that moment is in WaitSleepJoin and is not joined.
+		/// HTTP call in progress. Every thread still alive is joined, sleeping or not.
 		/// </summary>
 		internal static void Stop(bool wait)
 		{
 			Helper.LogDebug(@"ConfigMonitor.Stop: Stopping the config update process.");
 			killSwitch = true;
 
-			if (wait && ((waitingThread != null) && (waitingThread.ThreadState == System.Threading.ThreadState.Running)))
+			if (wait && ((waitingThread != null) && waitingThread.IsAlive))
 			{
 				waitingThread.Join();
 			}
-			if (wait && ((configThread != null) && (configThread.ThreadState == System.Threading.ThreadState.Running)))
+			if (wait && ((configThread != null) && configThread.IsAlive))
 			{
 				configThread.Join();
 			}

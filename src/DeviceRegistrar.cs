@@ -117,7 +117,7 @@ namespace MELDEVIK.TorreTo
 			Helper.LogDebug(@"DeviceRegistrar.Stop: Stopping registration processes.");
 			killSwitch = true;
 
-			if (wait && ((registrationThread != null) && (registrationThread.ThreadState == ThreadState.Running)))
+			if (wait && ((registrationThread != null) && registrationThread.IsAlive))
 			{
 				registrationThread.Join();
 			}

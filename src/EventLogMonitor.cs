@@ -71,12 +71,12 @@ namespace MELDEVIK.TorreTo
 			if (wait)
 			{
 				// Wait for the waiting thread to finish.
-				if (waitingThread != null && waitingThread.ThreadState == System.Threading.ThreadState.Running)
+				if (waitingThread != null && waitingThread.IsAlive)
 				{
 					waitingThread.Join();
 				}
 				// Wait for the upload thread to finish.
-				if (uploadThread != null && uploadThread.ThreadState == System.Threading.ThreadState.Running)
+				if (uploadThread != null && uploadThread.IsAlive)
 				{
 					uploadThread.Join();
 				}

@@ -2,13 +2,15 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace MELDEVIK.TorreTo.Tests
 {
 	/// <summary>
 	/// Runs the agent as a service twice against the stand-in server: the first run registers, fetches the
-	/// configuration and forwards a record; the second starts from what the first stored.
+	/// configuration and forwards a record, and is stopped while the server has yet to answer that upload;
+	/// the second starts from what the first stored.
 	/// </summary>
 	public sealed class ServiceRuns : IDisposable
 	{
@@ -31,11 +33,16 @@ namespace MELDEVIK.TorreTo.Tests
 		{
 			Sandbox.StartService();
 			Sandbox.WaitFor(() => File.Exists(Sandbox.DataFile("config.json")));
+			// The server is paused, so the upload hangs until it resumes, after the stop has begun.
+			Sandbox.SignalApi("STOP");
 			Sandbox.UseEventLog();
 			EventLog.WriteEntry("TorreTo.Tests", "ignored record", EventLogEntryType.Information, 7);
 			EventLog.WriteEntry("TorreTo.Tests", "forwarded record", EventLogEntryType.Error, 7);
-			Sandbox.WaitFor(() => Sandbox.Requests("forwarded record").Any());
-			Sandbox.StopService();
+			Thread.Sleep(3000);
+			using (new Timer(state => Sandbox.SignalApi("CONT"), null, 3000, Timeout.Infinite))
+			{
+				Sandbox.StopService();
+			}
 			FirstRun = Sandbox.Requests("POST");
 			ClientId = Sandbox.GetRegistryValue("ClientID");
 			SavedConfig = File.Exists(Sandbox.DataFile("config.json")) ? File.ReadAllText(Sandbox.DataFile("config.json")) : "";

@@ -98,6 +98,12 @@ namespace MELDEVIK.TorreTo.Tests
 			Assert.True(WaitFor(() => !Directory.Exists("/proc/" + pid)));
 		}
 
+		/// <summary>Sends the signal (STOP, CONT) to the stand-in API server.</summary>
+		public void SignalApi(string signal)
+		{
+			Start("kill", "-" + signal, api.Id.ToString()).WaitForExit();
+		}
+
 		public string GetRegistryValue(string name)
 		{
 			return !File.Exists(RegistryFile) ? null : (string)XDocument.Load(RegistryFile).Root.Elements("value").SingleOrDefault(v => (string)v.Attribute("name") == name);

@@ -84,7 +84,7 @@ namespace MELDEVIK.TorreTo
 					// the retry time further back.
 					if (!ReinitializeWatcher)
 					{
-						Helper.LogWarning(4010, "The event log could not be found while reading from a watcher. The watcher will be reinitialized in 5 minutes.\r\nEvent log: " + EventLog + "\r\nQuery    : " + Query);
+						Helper.LogWarning(EventLogMonitor.TemporaryEventLogNotFoundWarning, "The event log could not be found while reading from a watcher. The watcher will be reinitialized in 5 minutes.\r\nEvent log: " + EventLog + "\r\nQuery    : " + Query);
 						ReinitializeWatcher = true;
 						ReinitializeWatcherAfter = DateTimeOffset.Now.AddMinutes(5);
 						Watcher.Enabled = false;
@@ -94,7 +94,7 @@ namespace MELDEVIK.TorreTo
 				{
 					ErrorState = true;
 					Watcher.Enabled = false;
-					Helper.LogWarning(4006, string.Format("There was a problem reading from a watcher. It will be disabled until the next time the service starts.\r\nEvent log: {0}\r\nQuery    : {1}\r\nException: {2}", EventLog, Query, e.EventException));
+					Helper.LogWarning(EventLogMonitor.BadWatcherWarning, string.Format("There was a problem reading from a watcher. It will be disabled until the next time the service starts.\r\nEvent log: {0}\r\nQuery    : {1}\r\nException: {2}", EventLog, Query, e.EventException));
 				}
 				return;
 			}

@@ -193,7 +193,7 @@ namespace MELDEVIK.TorreTo
 							clientConfigRequestModel.IPAddresses = ipAddresses;
 						}
 
-						StringContent content = new StringContent(JsonConvert.SerializeObject(clientConfigRequestModel), Encoding.UTF8, "application/json");
+						StringContent content = new StringContent(JsonConvert.SerializeObject(clientConfigRequestModel), Encoding.UTF8, Program.JsonMediaType);
 						var postResult = httpClient.PostAsync(ApiConfigUrl, content).Result;
 
 						if (postResult.IsSuccessStatusCode)

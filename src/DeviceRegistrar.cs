@@ -307,7 +307,7 @@ namespace MELDEVIK.TorreTo
 				{
 					using (var httpClient = Helper.GetHttpClient())
 					{
-						StringContent content = new StringContent(JsonConvert.SerializeObject(registrationModel), UnicodeEncoding.UTF8, "application/json");
+						StringContent content = new StringContent(JsonConvert.SerializeObject(registrationModel), UnicodeEncoding.UTF8, Program.JsonMediaType);
 						var postResult = httpClient.PostAsync(ApiRegistrationUrl, content).Result;
 
 						if (postResult.IsSuccessStatusCode)

@@ -232,7 +232,7 @@ namespace MELDEVIK.TorreTo
 		{
 			using (var httpClient = Helper.GetHttpClient())
 			{
-				var httpContent = new StringContent(JsonConvert.SerializeObject(entry), System.Text.Encoding.UTF8, "application/json");
+				var httpContent = new StringContent(JsonConvert.SerializeObject(entry), System.Text.Encoding.UTF8, Program.JsonMediaType);
 
 				// Blocks on the async call; failures arrive wrapped in AggregateException, which
 				// the upload loop catches.

@@ -22,7 +22,7 @@ namespace MELDEVIK.TorreTo
 		private static string clientVersion = null;
 		private static object logSync = new object();
 		private static bool logToFile = false;
-		private static string logPath = Path.Combine(Path.GetTempPath(), "TorreTo.log");
+		private static string logPath = Path.Combine(Path.GetTempPath(), LogFileName);
 
 		// Gets the last boot-up time according to WMI.
 		internal static DateTimeOffset GetBootTime()
@@ -155,8 +155,7 @@ namespace MELDEVIK.TorreTo
 		{
 			if (File.Exists(logPath))
 			{
-				// Only the file at the temp path is removed; the file name constant above is not
-				// used here.
+				// Only the file at the temp path is removed.
 				File.Delete(logPath);
 			}
 		}

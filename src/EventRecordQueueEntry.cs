@@ -1,6 +1,5 @@
-using System.Collections.Concurrent;
+using MELDEVIK.TorreTo.Models;
 using System.Diagnostics.Eventing.Reader;
-using System.Security.Principal;
 
 namespace MELDEVIK.TorreTo
 {
@@ -11,8 +10,8 @@ namespace MELDEVIK.TorreTo
 	{
 		#region Public Properties
 
-		public System.Diagnostics.Eventing.Reader.EventBookmark Bookmark { get; set; }
-		public MELDEVIK.TorreTo.Models.EventEntryModel Entry { get; set; }
+		public EventBookmark Bookmark { get; set; }
+		public EventEntryModel Entry { get; set; }
 
 		#endregion Public Properties
 	}

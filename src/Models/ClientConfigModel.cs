@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
-using System.Management;
 
 namespace MELDEVIK.TorreTo.Models
 {
-	using System;
 	public class ClientConfigModel
 	{
 		public string ClientVersion { get; set; }
@@ -12,7 +9,7 @@ namespace MELDEVIK.TorreTo.Models
 		/// <summary>
 		/// Each entry becomes one watcher, keyed by event log and query.
 		/// </summary>
-		public System.Collections.Generic.List<MELDEVIK.TorreTo.Models.EventLogQueryModel> EventQueries { get; set; }
+		public List<EventLogQueryModel> EventQueries { get; set; }
 		public int MinutesBetweenConfigChecks { get; set; }
 		/// <summary>
 		/// Used only if greater than the regular interval and at most 86400; otherwise 180.

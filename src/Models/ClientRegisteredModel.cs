@@ -1,14 +1,12 @@
-using System.Diagnostics.Eventing.Reader;
-using System.Management;
+using System;
 
 namespace MELDEVIK.TorreTo.Models
 {
-	using System;
 	public class ClientRegisteredModel
 	{
 		/// <summary>
 		/// Identifier the server assigns when a client registers.
 		/// </summary>
-		public System.Guid ClientId { get; set; }
+		public Guid ClientId { get; set; }
 	}
 }

@@ -1,5 +1,4 @@
 using System.Diagnostics.Eventing.Reader;
-using System.Management;
 
 namespace MELDEVIK.TorreTo.Models
 {
@@ -9,7 +8,7 @@ namespace MELDEVIK.TorreTo.Models
 		/// Serialized by Json.NET with the rest of the bookmark file; it identifies the last
 		/// uploaded record.
 		/// </summary>
-		public System.Diagnostics.Eventing.Reader.EventBookmark Bookmark { get; set; }
+		public EventBookmark Bookmark { get; set; }
 		public string EventLog { get; set; }
 		/// <summary>
 		/// Log and query together form the key matched against configured queries.

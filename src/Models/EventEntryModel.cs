@@ -1,15 +1,13 @@
-using System.Diagnostics.Eventing.Reader;
-using System.Management;
+using System;
 
 namespace MELDEVIK.TorreTo.Models
 {
-	using System;
 	public class EventEntryModel
 	{
 		/// <summary>
 		/// Identifies the sending client to the server.
 		/// </summary>
-		public System.Guid ClientId { get; set; }
+		public Guid ClientId { get; set; }
 		public string Description { get; set; }
 		public string Log { get; set; }
 	}

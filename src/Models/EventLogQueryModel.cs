@@ -1,6 +1,3 @@
-using System.Diagnostics.Eventing.Reader;
-using System.Management;
-
 namespace MELDEVIK.TorreTo.Models
 {
 	public class EventLogQueryModel

@@ -1,15 +1,13 @@
-using System.Diagnostics.Eventing.Reader;
-using System.Management;
+using System;
 
 namespace MELDEVIK.TorreTo.Models
 {
-	using System;
 	public class RegisterClientModel
 	{
 		/// <summary>
 		/// From WMI LastBootUpTime, or the current time if that query returns no rows.
 		/// </summary>
-		public System.DateTimeOffset BootTime { get; set; }
+		public DateTimeOffset BootTime { get; set; }
 		public string ClientDomain { get; set; }
 		public string ClientName { get; set; }
 		public string ClientVersion { get; set; }
@@ -19,6 +17,6 @@ namespace MELDEVIK.TorreTo.Models
 		/// <summary>
 		/// Identifies the school this client belongs to.
 		/// </summary>
-		public System.Guid SchoolIdentifier { get; set; }
+		public Guid SchoolIdentifier { get; set; }
 	}
 }

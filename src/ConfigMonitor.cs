@@ -116,7 +116,7 @@ namespace MELDEVIK.TorreTo
 				{
 					lock (ConfigSync)
 					{
-						Config = JsonConvert.DeserializeObject<ClientConfigModel>((File.ReadAllText(configFile, UnicodeEncoding.UTF8)));
+						Config = JsonConvert.DeserializeObject<ClientConfigModel>(File.ReadAllText(configFile, UnicodeEncoding.UTF8));
 						if (Config == null)
 						{
 							Config = new ClientConfigModel();
@@ -166,7 +166,7 @@ namespace MELDEVIK.TorreTo
 				}
 				// The deadline is taken before the request, so the request time counts toward the
 				// interval.
-				System.DateTimeOffset nextCheck = DateTime.Now.AddSeconds(SecondsBetweenConfigChecks);
+				DateTimeOffset nextCheck = DateTime.Now.AddSeconds(SecondsBetweenConfigChecks);
 
 				Helper.LogDebug(@"ConfigMonitor.UpdateConfig: Checking for a new configuration.");
 				try

@@ -26,7 +26,7 @@ namespace MELDEVIK.TorreTo {
             // Setup runs on a thread-pool thread so OnStart returns at once instead of holding the
             // service control manager's start request. OnStop can therefore arrive before
             // SetUpShop has finished.
-            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(SetUpShop));
+            System.Threading.ThreadPool.QueueUserWorkItem(SetUpShop);
         }
 
         // Service control manager calls OnStop when service is stopping

@@ -344,8 +344,8 @@ namespace MELDEVIK.TorreTo
 
 				if (!DeviceRegistered)
 				{
-					var nextPush = DateTime.Now.AddSeconds(SecondsBetweenRegistrationAttempts);
-					while (nextPush > DateTime.Now && !killSwitch)
+					var nextAttempt = DateTime.Now.AddSeconds(SecondsBetweenRegistrationAttempts);
+					while (nextAttempt > DateTime.Now && !killSwitch)
 					{
 						Thread.Sleep(1 * 1000);
 					}

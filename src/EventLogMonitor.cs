@@ -320,7 +320,7 @@ namespace MELDEVIK.TorreTo
 				// Calculate the wait time for the next periodic event log upload.
 				var nextIterationTime = DateTimeOffset.Now.AddSeconds(SecondsBetweenRegularUploads);
 
-				var savedBookmarks = false;
+				var bookmarksChanged = false;
 				var serverError = false;
 				// Enumerated without the config lock; ConfigureWatchers replaces the list rather
 				// than changing it, and it runs on this same thread below.
@@ -349,7 +349,7 @@ namespace MELDEVIK.TorreTo
 									// resumes after the last uploaded event.
 									watcher.CurrentBookmark = queueEntry.Bookmark;
 									watcher.Queue.TryDequeue(out queueEntry);
-									savedBookmarks = true;
+									bookmarksChanged = true;
 								}
 								else
 								{
@@ -390,7 +390,7 @@ namespace MELDEVIK.TorreTo
 						}
 					}
 
-					// Reinitialize the watcher if neeeded.
+					// Reinitialize the watcher if needed.
 					if (watcher.ExceededQueueLength && watcher.Queue.IsEmpty)
 					{
 						watcher.ResetExceededQueueLengthState();
@@ -402,7 +402,7 @@ namespace MELDEVIK.TorreTo
 				}
 
 				// Written once per pass rather than after every entry.
-				if (savedBookmarks)
+				if (bookmarksChanged)
 				{
 					SaveBookmarks();
 				}
@@ -419,7 +419,7 @@ namespace MELDEVIK.TorreTo
 					ConfigureWatchers();
 				}
 
-				// Sleep until it's time to do another periondic pull.
+				// Sleep until it's time to do another periodic pull.
 				while (!killSwitch && nextIterationTime > DateTimeOffset.Now)
 				{
 					if (killSwitch)
